@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
+using static NutcrackerConfig.NutcrackerConfig;
 
 namespace NutcrackerConfig
 {
