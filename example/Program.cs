@@ -82,9 +82,8 @@ ConfigManager.SyncToPlayer(host, player);
 Console.WriteLine("Player (player.cfg -> synced from the host):");
 foreach (var property in typeof(Plugin.NutConfig).GetProperties().Where(property => property.PropertyType.Name.StartsWith("SyncedEntry")))
 {
-    var entry = property.GetValue(player);
-    var local = entry.GetType().GetProperty("Entry").PropertyType.GetProperty("Value").GetValue(entry.GetType().GetProperty("Entry").GetValue(entry));
-    Console.WriteLine($"  {property.Name}: {local} -> {entry.GetType().GetProperty("Value").GetValue(entry)}");
+    dynamic entry = property.GetValue(player);
+    Console.WriteLine($"  {property.Name}: {entry.Entry.Value} -> {entry.Value}");
 }
 Console.WriteLine($"  DebugLog, the player's own: {Plugin.NutConfig.DebugLog.Value}");
 
