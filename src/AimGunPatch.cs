@@ -44,21 +44,21 @@ namespace NutcrackerConfig
             all_instructions.RemoveAt(42);
             // Each call takes no arguments and pushes one value, so it must replace an instruction
             // that pushes one value of the same type.
-            all_instructions.Insert(42, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetStartHuntTiming), null, null)));
+            all_instructions.Insert(42, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetStartHuntTiming))));
             all_instructions.RemoveAt(45);
-            all_instructions.Insert(45, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetAimMoveSpeed_Hunt), null, null)));
+            all_instructions.Insert(45, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetAimMoveSpeed_Hunt))));
             all_instructions.RemoveAt(49);
-            all_instructions.Insert(49, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetAimMoveSpeed_Normal), null, null)));
+            all_instructions.Insert(49, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetAimMoveSpeed_Normal))));
             all_instructions.RemoveAt(60);
-            all_instructions.Insert(60, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetFastShotTiming), null, null)));
+            all_instructions.Insert(60, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetFastShotTiming))));
             all_instructions.RemoveAt(63);
-            all_instructions.Insert(63, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetWaitTime_Fast), null, null)));
+            all_instructions.Insert(63, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetWaitTime_Fast))));
             all_instructions.RemoveAt(78);
-            all_instructions.Insert(78, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetSecondShotTiming), null, null)));
+            all_instructions.Insert(78, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetSecondShotTiming))));
             all_instructions.RemoveAt(81);
-            all_instructions.Insert(81, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetWaitTime_Second), null, null)));
+            all_instructions.Insert(81, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetWaitTime_Second))));
             all_instructions.RemoveAt(94);
-            all_instructions.Insert(94, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetWaitTime_Normal), null, null)));
+            all_instructions.Insert(94, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetWaitTime_Normal))));
 
             // The first pass jumps straight to the shot check and skips the block at
             // jump_shotdone; only that check sends execution into it.
@@ -66,20 +66,20 @@ namespace NutcrackerConfig
             all_instructions.Insert(117, new CodeInstruction(OpCodes.Nop).WithLabels(jump_shotdone));
 
             all_instructions.RemoveAt(127);
-            all_instructions.Insert(127, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetAfterWaitTime), null, null)));
+            all_instructions.Insert(127, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetAfterWaitTime))));
             //Jump-label
             all_instructions.Insert(138, new CodeInstruction(OpCodes.Nop).WithLabels(jump_normal));
             //Injected shot check
             all_instructions.Insert(139, new CodeInstruction(OpCodes.Ldarg_0));                     //Load the coroutine's "this"
             all_instructions.Insert(140, new CodeInstruction(OpCodes.Ldloc_1));                     //Load the coroutine's saved "this.nutcracker"
-			all_instructions.Insert(141, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.MultiShotCheck), null, null))); // yields: call 	MultiShotCheck
+			all_instructions.Insert(141, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.MultiShotCheck)))); // yields: call 	MultiShotCheck
             all_instructions.Insert(142, new CodeInstruction(OpCodes.Brfalse_S, jump_shotdone));    //Jumping back to shoot again until all shots are done.
             
             all_instructions.RemoveAt(157);
-            all_instructions.Insert(157, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetSoundPitch_Min), null, null)));
+            all_instructions.Insert(157, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetSoundPitch_Min))));
             all_instructions.RemoveAt(158);
-            all_instructions.Insert(158, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetSoundPitch_Max), null, null)));
-            return all_instructions.AsEnumerable();
+            all_instructions.Insert(158, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(AimGunPatch), nameof(AimGunPatch.GetSoundPitch_Max))));
+            return all_instructions;
         }
 
 		
@@ -95,8 +95,7 @@ namespace NutcrackerConfig
                 // and 2 (false, so the block runs three times), then 3 (true). With MultiShot 0 or
                 // less the block never runs.
                 shot_counter.Add(coroutine, -1);
-                var shells = nutcracker.gun.shellsLoaded;
-                shell_memory.Add(coroutine, shells);
+                shell_memory.Add(coroutine, nutcracker.gun.shellsLoaded);
             }
             shot_counter[coroutine]++;
 
