@@ -29,8 +29,8 @@ namespace NutcrackerConfig
         {
             // The AimGun coroutine's body runs in MoveNext of the nested type whose name contains
             // "AimGun"; only the first such type is patched.
-            var meth = AccessTools.FirstInner(typeof(NutcrackerEnemyAI), t => t.Name.Contains("AimGun"));
-            return AccessTools.Method(meth, "MoveNext");
+            var coroutineType = AccessTools.FirstInner(typeof(NutcrackerEnemyAI), t => t.Name.Contains("AimGun"));
+            return AccessTools.Method(coroutineType, "MoveNext");
         }
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator)

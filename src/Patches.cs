@@ -79,7 +79,7 @@ namespace NutcrackerConfig
         {
             var code = instructions.ToList();
 
-            Label t = generator.DefineLabel();
+            Label skipHit = generator.DefineLabel();
 
             code.RemoveRange(11, 6);
             // StateCheck takes a NutcrackerEnemyAI from the stack, so the instructions kept before
@@ -87,14 +87,14 @@ namespace NutcrackerConfig
             code.Insert(11, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(HitPatch), nameof(StateCheck))));
             // When StateCheck returns false, control jumps to the labelled nop and skips
             // everything in between. The short branch form limits that jump to 127 bytes.
-            code.Insert(12, new CodeInstruction(OpCodes.Brfalse_S, t));
+            code.Insert(12, new CodeInstruction(OpCodes.Brfalse_S, skipHit));
 
             // DamageCheck takes an int and returns one, so it rewrites the damage value on the
             // stack without changing stack depth.
             code.Insert(25, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(HitPatch), nameof(DamageCheck))));
 
 
-            code.Insert(28, new CodeInstruction(OpCodes.Nop).WithLabels(t));
+            code.Insert(28, new CodeInstruction(OpCodes.Nop).WithLabels(skipHit));
 
             return code;
         }
@@ -143,8 +143,8 @@ namespace NutcrackerConfig
             var code = instructions.ToList();
 
             code.RemoveAt(17);
-            // GrabPatch and ReloadPatch_1 both read GunShell, so grabbing and reloading use the
-            // same capacity.
+            // GrabPatch and ReloadGunClientRpcPatch both read GunShell, so grabbing and reloading use
+            // the same capacity.
             code.Insert(17, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(GrabPatch), nameof(GetGunValue))));
 
             code.RemoveAt(47);
@@ -156,45 +156,45 @@ namespace NutcrackerConfig
         public static int GetGunShell() => NutcrackerConfig.Config.GunShell.Value;
     }
     [HarmonyPatch(typeof(NutcrackerEnemyAI), "ReloadGunClientRpc")]
-    public class ReloadPatch_1
+    public class ReloadGunClientRpcPatch
     {
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var code = instructions.ToList();
 
             code.RemoveAt(58);
-            code.Insert(58, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadPatch_1), nameof(GetGunShell))));
+            code.Insert(58, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadGunClientRpcPatch), nameof(GetGunShell))));
 
             return code;
         }
         public static int GetGunShell() => NutcrackerConfig.Config.GunShell.Value;
     }
     [HarmonyPatch]
-    public class ReloadPatch_2
+    public class ReloadGunPatch
     {
         static MethodBase TargetMethod()
         {
             // FirstInner returns the first nested type whose name contains ReloadGun. The reload
             // coroutine's body runs in that type's MoveNext, so the timings are patched there. If
             // another nested name matched first, that MoveNext would be patched instead.
-            var DeclareType = AccessTools.FirstInner(
+            var coroutineType = AccessTools.FirstInner(
                 typeof(NutcrackerEnemyAI),
                 t => t.Name.Contains("ReloadGun")
             );
-            return AccessTools.Method(DeclareType, "MoveNext");
+            return AccessTools.Method(coroutineType, "MoveNext");
         }
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var code = instructions.ToList();
 
             code.RemoveAt(30);
-            code.Insert(30, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadPatch_2), nameof(GetReloadTime_Start))));
+            code.Insert(30, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadGunPatch), nameof(GetReloadTime_Start))));
 
             code.RemoveAt(48);
-            code.Insert(48, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadPatch_2), nameof(GetReloadTime_Main))));
+            code.Insert(48, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadGunPatch), nameof(GetReloadTime_Main))));
 
             code.RemoveAt(71);
-            code.Insert(71, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadPatch_2), nameof(GetReloadTime_End))));
+            code.Insert(71, new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ReloadGunPatch), nameof(GetReloadTime_End))));
 
             return code;
         }
